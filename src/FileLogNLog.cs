@@ -126,10 +126,15 @@ namespace FileLogLib
         }
 
         /// <summary>
-        /// Only NLog's buffers are flushed. Messages still waiting in backgroundProc are not
-        /// included.
+        /// Waits until backgroundProc has run every action queued before this call, then flushes
+        /// NLog's buffers.
         /// </summary>
         public void Flush() {
+            using (var queueDone = new ManualResetEvent(false)) {
+                backgroundProc.QueueAction(() => { queueDone.Set(); });
+                queueDone.WaitOne();
+            }
+
             lock (lockObj) {
                 LogManager.Flush();
             }
