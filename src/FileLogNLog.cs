@@ -65,7 +65,9 @@ namespace FileLogLib
             logger.Debug(file, message);
         }
 
-        public static void ClearAllFiles() { }
+        public static void ClearAllFiles() {
+            logger.ClearAllFiles();
+        }
     }
 
     public class NLogger
@@ -137,6 +139,23 @@ namespace FileLogLib
 
             lock (lockObj) {
                 LogManager.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Deletes every file in the log folder, after a Flush so no queued message is written
+        /// after the delete.
+        /// </summary>
+        public void ClearAllFiles() {
+            Flush();
+            lock (lockObj) {
+                if (Directory.Exists(logDir)) {
+                    foreach (string fileStr in Directory.GetFiles(logDir)) {
+                        try {
+                            File.Delete(fileStr);
+                        } catch (Exception e) { }
+                    }
+                }
             }
         }
 

@@ -77,6 +77,20 @@ namespace FileLogLib.Tests
         }
 
         [Fact]
+        public void ClearAllFilesEmptiesFolderAndLaterMessagesReturn() {
+            string folder = FileLogOldTests.NewFolder();
+            FileLog.Path = folder;
+            FileLog.Debug("a");
+            FileLog.Debug("Orders", "b");
+            FileLog.ClearAllFiles();
+            Assert.Empty(Directory.GetFiles(folder));
+
+            FileLog.Debug("c");
+            FileLog.FlushAllFiles();
+            AssertLog(Path.Combine(folder, "Log " + date + ".txt"), "DEBUG c");
+        }
+
+        [Fact]
         public void CreatingLoggerDeletesOldTxtFiles() {
             string folder = FileLogOldTests.NewFolder();
             Directory.CreateDirectory(folder);
