@@ -335,13 +335,15 @@ namespace FileLogLib
 
                 if (oldHolders.Count >= 0)
                 {
-                    foreach (FileLogHolder oldHolder in oldHolders)
-                        oldHolder.Dispose();
-
+                    // Removed before being disposed, under the lock, so a message that looks up the
+                    // path afterwards gets a new holder, opened only once the old writer is closed.
                     lock (holderHash)
                     {
                         foreach (FileLogHolder oldHolder in oldHolders)
                             holderHash.Remove(oldHolder.FilePath);
+
+                        foreach (FileLogHolder oldHolder in oldHolders)
+                            oldHolder.Dispose();
                     }
                 }
             }

@@ -19,13 +19,16 @@ namespace FileLogLib
         public static string baseDir;
         public static string internalLoggerLogFile;
         private static NLogger loggerInstance;
+        private static readonly object loggerLock = new object();
 
         private static NLogger logger {
             get {
                 // Created on first use, so baseDir and internalLoggerLogFile must be set before
-                // any other FileLog member is called.
-                if (loggerInstance == null) {
-                    loggerInstance = new NLogger("logs", "Log", baseDir, internalLoggerLogFile);
+                // any other FileLog member is called. The lock keeps concurrent first calls to one instance.
+                lock (loggerLock) {
+                    if (loggerInstance == null) {
+                        loggerInstance = new NLogger("logs", "Log", baseDir, internalLoggerLogFile);
+                    }
                 }
 
                 return loggerInstance;
