@@ -24,7 +24,8 @@ namespace FileLogLib
         private static NLogger logger {
             get {
                 // Created on first use, so baseDir and internalLoggerLogFile must be set before
-                // any other FileLog member is called. The lock keeps concurrent first calls to one instance.
+                // any other FileLog member is called. The lock keeps concurrent first calls to one
+                // instance.
                 lock (loggerLock) {
                     if (loggerInstance == null) {
                         loggerInstance = new NLogger("logs", "Log", baseDir, internalLoggerLogFile);
